@@ -66,7 +66,7 @@ namespace FDD.Core
         public List<Volume> GetVolumeList()
         {
             return DriveInfo.GetDrives().Where(x => x.DriveType == DriveType.Fixed)
-                .Select(x => new Volume() { Name = x.Name.Substring(0, 2), Description = x.VolumeLabel,TotalSize = x.TotalSize, TotalFree = x.TotalFreeSpace }).ToList();
+                .Select(x => new Volume() { Name = x.Name.TrimEnd('\\'), Description = x.VolumeLabel,TotalSize = x.TotalSize, TotalFree = x.TotalFreeSpace }).ToList();
         }
 
         public void DefragAction(Volume volume, int maxSize, Action<ClusterStatus[]> refreshAction, Action<string> statusAction, CancellationToken ct)
