@@ -22,11 +22,7 @@ namespace FDO.Core.defraglib
         {
             int clusters;
             var layout = ReadLayout(volume, out clusters);
-            var map = new BitArray(clusters);
-            foreach (var extent in layout.Values.SelectMany(x => x))
-                for (long i = extent.Lcn; i < extent.Lcn + extent.Count; i++)
-                    map[(int)i] = true;
-            return map;
+            return UsedClusters(layout, clusters);
         }
 
         /// <summary>
@@ -69,7 +65,7 @@ namespace FDO.Core.defraglib
             if (extents == null)
                 throw new IOException(path + " is not on volume " + volume);
 
-            var used = GetVolumeMap(volume);
+            var used = UsedClusters(layout, clusters);
             for (long i = lcn; i < lcn + count; i++)
                 if (used[(int)i])
                     throw new IOException("Cluster " + i + " of volume " + volume + " is not free");
@@ -104,6 +100,15 @@ namespace FDO.Core.defraglib
                 layout[parts[0]] = Enumerable.Range(0, numbers.Length / 2).Select(i => (numbers[2 * i], numbers[2 * i + 1])).ToList();
             }
             return layout;
+        }
+
+        private static BitArray UsedClusters(Dictionary<string, List<(long Lcn, long Count)>> layout, int clusters)
+        {
+            var map = new BitArray(clusters);
+            foreach (var extent in layout.Values.SelectMany(x => x))
+                for (long i = extent.Lcn; i < extent.Lcn + extent.Count; i++)
+                    map[(int)i] = true;
+            return map;
         }
 
         private static List<(long Lcn, long Count)> FindFile(Dictionary<string, List<(long Lcn, long Count)>> layout, string folder, string path)
