@@ -40,15 +40,13 @@ namespace FDD.Core
             BitArray driveMap = IOWrapper.GetVolumeMap(volume);
             int blockSize = CalculateBlockSize(driveMap.Length, maxSize);
 
-            // The division is on integers before Math.Ceiling, so it rounds down: 1000 clusters
-            // with blockSize 4 give 250 blocks, and clusters past resultLength * blockSize are not
-            // counted.
-            int resultLength = (int)Math.Ceiling((decimal)(driveMap.Length / blockSize));
+            // Rounds up, so the last block holds the clusters that are left over.
+            int resultLength = (int)Math.Ceiling((decimal)driveMap.Length / blockSize);
             ClusterStatus[] mapToReturn = new ClusterStatus[resultLength];
             for (int i = 0; i < resultLength; i++)
             {
                 int count = 0;
-                for (int j = 0; j < blockSize; j++)
+                for (int j = 0; j < blockSize && i * blockSize + j < driveMap.Length; j++)
                 {
                     // A block is shown as used if any one of its clusters is in use.
                     count += driveMap[i * blockSize + j] ? 1 : 0;
@@ -169,19 +167,19 @@ namespace FDD.Core
             var blockSize = CalculateBlockSize(tempMap.Length, maxSize);
 
             //Convert the number of blocks to a list of fixed size blocks
-            int resultLength = (int)Math.Ceiling((decimal)(tempMap.Length / blockSize));
+            int resultLength = (int)Math.Ceiling((decimal)tempMap.Length / blockSize);
             ClusterStatus[] mapToReturn = new ClusterStatus[resultLength];
             for (int i = 0; i < resultLength; i++)
             {
                 ClusterStatus mapResult = ClusterStatus.Empty;
-                for (int j = 0; j < blockSize; j++)
+                for (int j = 0; j < blockSize && (i * blockSize) + j < tempMap.Length; j++)
                 {
                     int c = (i * blockSize) + j;
 
                     // Fragmented or Active stays once a block reaches it. Otherwise the last
-                    // cluster in the block decides, so Empty, Empty, NonFragmented gives
-                    // NonFragmented.
-                    if (mapResult != ClusterStatus.Fragmented && mapResult != ClusterStatus.Active)
+                    // used cluster in the block decides, and a block is Empty only if all its
+                    // clusters are.
+                    if (mapResult != ClusterStatus.Fragmented && mapResult != ClusterStatus.Active && tempMap[c] != ClusterStatus.Empty)
                         mapResult = tempMap[c];
                 }
                 mapToReturn[i] = mapResult;
@@ -206,6 +204,9 @@ namespace FDD.Core
             try
             {
                 IOWrapper.MoveFile(volume.Name, file.FilePath, 0, spot,(int)file.GetClusterCount());
+                //Mark the spot as taken, so that no later file is sent to it
+                for (long i = spot; i < spot + file.GetClusterCount(); i++)
+                    driveMap[(int)i] = true;
                 return true;
             }
             catch(Exception ex)
@@ -222,9 +223,7 @@ namespace FDD.Core
         {
             int sizeToFind = (int)file.GetClusterCount();
 
-            // Start positions step by file.GetTotalLength(), not by one cluster. Free runs that
-            // begin between steps are not tried.
-            for (long i = 0; i < driveMap.Length; i += file.GetTotalLength())
+            for (long i = 0; i < driveMap.Length; i++)
             {
                 if (CheckSpot(driveMap, i, sizeToFind))
                     return i;
@@ -264,7 +263,16 @@ namespace FDD.Core
                 string[] allFiles = Directory.GetFiles(sDir).Where(x => x.Length <= 260).ToArray();
                 Parallel.For(0, allFiles.Length,(i) =>
                 {
-                    var att = File.GetAttributes(allFiles[i]);
+                    FileAttributes att;
+                    try
+                    {
+                        att = File.GetAttributes(allFiles[i]);
+                    }
+                    catch (System.Exception)
+                    {
+                        //Only this file is left out
+                        return;
+                    }
                     if ((att & FileAttributes.System) != FileAttributes.System
                     && (att & FileAttributes.Compressed) != FileAttributes.Compressed
                     && (att & FileAttributes.Offline) != FileAttributes.Offline

@@ -40,10 +40,10 @@ namespace FDD.Core.Tests
         [Fact]
         public void GetMapShrinksTheVolumeToMaxSizeBlocks()
         {
-            // 10 clusters in at most 4 blocks: 3 clusters a block, 3 blocks, cluster 9 left out.
+            // 10 clusters in at most 4 blocks: 3 clusters a block, the last block holds cluster 9 alone.
             var folder = MakeVolume("10\na\t4 1 9 1\n");
 
-            Assert.Equal(new[] { ClusterStatus.Empty, ClusterStatus.NonFragmented, ClusterStatus.Empty }, Defrag.Instance.GetMap(folder, 4));
+            Assert.Equal(new[] { ClusterStatus.Empty, ClusterStatus.NonFragmented, ClusterStatus.Empty, ClusterStatus.NonFragmented }, Defrag.Instance.GetMap(folder, 4));
         }
 
         [Fact]
@@ -58,6 +58,18 @@ namespace FDD.Core.Tests
             Assert.Equal("12\nfrag\t4 2\nwhole\t1 1 2 1\n", File.ReadAllText(Path.Combine(folder, "volume.map")));
             Assert.Contains("Processing file frag", status);
             Assert.Equal(new[] { ClusterStatus.Active, ClusterStatus.NonFragmented, ClusterStatus.NonFragmented, ClusterStatus.Active }, Assert.Single(maps).Take(4));
+        }
+
+        [Fact]
+        public void DefragActionSendsEachFragmentedFileToItsOwnRun()
+        {
+            // Both files would go to cluster 4 if the first move were not marked on the drive map.
+            var folder = MakeVolume("12\na\t0 1 2 1\nb\t1 1 3 1\n");
+
+            Run(folder, CancellationToken.None);
+
+            var runs = File.ReadAllLines(Path.Combine(folder, "volume.map")).Skip(1).Select(x => x.Split('\t')[1]);
+            Assert.Equal(new[] { "4 2", "6 2" }, runs.OrderBy(x => x));
         }
 
         [Theory]
