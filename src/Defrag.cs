@@ -205,7 +205,8 @@ namespace FDD.Core
             {
                 IOWrapper.MoveFile(volume.Name, file.FilePath, 0, spot,(int)file.GetClusterCount());
                 //Mark the spot as taken, so that no later file is sent to it
-                for (long i = spot; i < spot + file.GetClusterCount(); i++)
+                long spotEnd = spot + file.GetClusterCount();
+                for (long i = spot; i < spotEnd; i++)
                     driveMap[(int)i] = true;
                 return true;
             }
