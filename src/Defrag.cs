@@ -32,7 +32,7 @@ namespace FDD.Core
         private int CalculateBlockSize(int mapLength, int maxSize)
         {
             //Number of clusters represented by one block of the map
-            return (int)Math.Ceiling((decimal)mapLength / (decimal)maxSize);
+            return (int)Math.Ceiling((decimal)mapLength / maxSize);
         }
 
         public ClusterStatus[] GetMap(string volume, int maxSize)
