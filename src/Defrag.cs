@@ -79,13 +79,9 @@ namespace FDD.Core
 
             //Get drive information
             BitArray driveMap = IOWrapper.GetVolumeMap(volume.Name);
-            int blockSize = CalculateBlockSize(driveMap.Length, maxSize);
 
             //Convert map to generic ClusterStatus Map
             ClusterStatus[] clusterMap = null;
-
-
-            driveMap = IOWrapper.GetVolumeMap(volume.Name);
 
             int refreshCounter = 10;
 
