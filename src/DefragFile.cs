@@ -48,14 +48,5 @@ namespace FDD.Core
         {
             return GetClusterArray().Length;
         }
-
-        /// <summary>
-        /// Length of the file in clusters as its map spans it: the VCN after its last extent.
-        /// </summary>
-        public long GetTotalLength()
-        {
-            int extents = FileMap.GetLength(0);
-            return extents == 0 ? 0 : FileMap[extents - 1, 0];
-        }
     }
 }
